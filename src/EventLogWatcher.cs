@@ -257,8 +257,9 @@ public class EventLogWatcher
 
                     _logger.Info($"Zenrerix EventLog Watcher Started Successfully...");
                     _logger.Info("Zenrerix EventLog Agent Started Successfully... ");
-                    // Blocks the calling thread for the service lifetime by joining worker 0.
-                    _workerThreads[0].Join();
+                    // Blocks the calling thread for the service lifetime by joining every worker,
+                    // so that each has written its cache once Stop has sent it the shutdown item.
+                    foreach (var workerThread in _workerThreads) workerThread.Join();
                 }
                 else
                 {
@@ -528,6 +529,36 @@ public class EventLogWatcher
                 // rather than process an event.
                 worker.Enqueue(new Worker.WorkerEvent(null, true, false));
                 _logger.Debug($"cache flush event sent to worker {worker.WorkerId}...");
+            }
+        }
+        catch (Exception e)
+        {
+            _logger.Error(e);
+        }
+    }
+
+    /// <summary>
+    /// Stops the timers and the log watchers, then sends every worker its shutdown item, on which it
+    /// writes what it holds and ends.
+    /// </summary>
+    public void Stop()
+    {
+        try
+        {
+            _logger.Info("Stopping Zenrerix EventLog Watcher...");
+            _bookmarkWriteTimer.Dispose();
+            _cacheFlushTimer.Dispose();
+            _backpressureCheckTimer.Dispose();
+            foreach (var watcher in _watchers.Values)
+            {
+                watcher.Enabled = false;
+                watcher.Dispose();
+            }
+
+            foreach (var worker in _workers)
+            {
+                worker.Enqueue(new Worker.WorkerEvent(null, false, true));
+                _logger.Debug($"shutdown event sent to worker {worker.WorkerId}...");
             }
         }
         catch (Exception e)

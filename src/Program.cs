@@ -18,6 +18,13 @@ namespace Zenrerix.EventLog.Agent
             }
 
             Logger.Info("Logging Level setup done..");
+            // Ctrl+C does not kill the agent: it stops the watcher, and Start returns once every
+            // worker has written its cache.
+            Console.CancelKeyPress += (_, e) =>
+            {
+                e.Cancel = true;
+                Watcher.Stop();
+            };
             // Start blocks for the whole life of the agent. The shutdown message is logged only
             // once it returns.
             Watcher.Start();
