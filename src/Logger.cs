@@ -161,7 +161,11 @@ namespace Zenrerix.EventLog.Agent
 
                 var message = value + "\r\n";
 
-                File.AppendAllText(logDir, message);
+                // Every worker writes here, so the write is taken under Lock like the others.
+                lock (Lock)
+                {
+                    File.AppendAllText(logDir, message);
+                }
             }
             catch (Exception)
             {
