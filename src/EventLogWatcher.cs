@@ -173,7 +173,9 @@ public class EventLogWatcher
                     _bookmarkWriteTimer = new Timer(UpdateBookmarks, null, TimeSpan.FromSeconds(Util.LogPositionWriteTimerSeconds),
                         TimeSpan.FromSeconds(Util.LogPositionWriteTimerSeconds));
                     _cacheFlushTimer = new Timer(FlushCache, null, TimeSpan.FromSeconds(Util.CacheFlushTimerSeconds), TimeSpan.FromSeconds(Util.CacheFlushTimerSeconds));
-                    _backpressureCheckTimer = new Timer(CheckBackPressure, null, TimeSpan.FromSeconds(Util.BackPressureCheckTimerSeconds),
+                    // The backpressure check starts once every watcher is set up, so a suspension
+                    // covers them all.
+                    _backpressureCheckTimer = new Timer(CheckBackPressure, null, Timeout.InfiniteTimeSpan,
                         TimeSpan.FromSeconds(Util.BackPressureCheckTimerSeconds));
                     _logger.Info("Bookmarks,Cache Flush and BackPressure Check timer setup done...");
 
@@ -229,7 +231,7 @@ public class EventLogWatcher
 
                             try
                             {
-                                var config = new EventLogConfiguration(log);
+                                using var config = new EventLogConfiguration(log);
                                 if (config.ProviderNames == null)
                                 {
                                     _logger.Warn($"Skipped the log source {log} for watching purpose, reason: providers not found...");
@@ -255,6 +257,7 @@ public class EventLogWatcher
                         }
                     }
 
+                    _backpressureCheckTimer.Change(TimeSpan.FromSeconds(Util.BackPressureCheckTimerSeconds), TimeSpan.FromSeconds(Util.BackPressureCheckTimerSeconds));
                     _logger.Info($"Zenrerix EventLog Watcher Started Successfully...");
                     _logger.Info("Zenrerix EventLog Agent Started Successfully... ");
                     // Blocks the calling thread for the service lifetime by joining every worker,
@@ -387,6 +390,7 @@ public class EventLogWatcher
             _logger.Debug("Provider " + provider + " Opcodes metadata unavailable (missing resource file), skipping Opcodes...");
         }
 
+        providerMetadata.Dispose();
         _logger.Debug("Provider " + provider + " Metadata Successfully Loaded...");
     }
 
@@ -622,8 +626,14 @@ public class EventLogWatcher
         watcher.EventRecordWritten += EventLogCallback;
 
         // Enabling runs on a separate task with a one-second wait so a slow subscription cannot
-        // block startup or a resume indefinitely; the enable may still finish after the wait ends.
-        Task.Run(() => watcher.Enabled = true).Wait(1000);
+        // block startup or a resume indefinitely; the enable may still finish after the wait ends,
+        // and a failure then is logged.
+        var enabling = Task.Run(() => watcher.Enabled = true);
+        if (!enabling.Wait(1000))
+        {
+            enabling.ContinueWith(t => _logger.Warn("Failed to enable log watcher " + log + ", reason: " + t.Exception!.GetBaseException().Message),
+                TaskContinuationOptions.OnlyOnFaulted);
+        }
 
         _watchers.AddOrUpdate(log, watcher, (k, v) => watcher);
         // Registered after enabling; an error callback that arrives before this finds no log and

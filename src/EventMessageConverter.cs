@@ -120,16 +120,16 @@ namespace Zenrerix.EventLog.Agent
         }
 
         /// <summary>
-        /// Override System.EventID with the caller-supplied value.
-        /// No-op if System is missing.
+        /// Set System.EventRecordID to the caller-supplied record number.
+        /// No-op if System or the record number is missing.
         /// </summary>
-        public static void ApplyEventRecordId(Dictionary<string, object> converted, int recordId)
+        public static void ApplyEventRecordId(Dictionary<string, object> converted, long? recordId)
         {
             var system = TryGetSystem(converted);
-            if (system == null) return;
-            // This overwrites the provider's event ID with the caller's number, stored as an
+            if (system == null || recordId == null) return;
+            // The provider's EventID stays as converted. The record number is stored as an
             // invariant-culture string to match the other XML-derived values.
-            system["EventID"] = recordId.ToString(CultureInfo.InvariantCulture);
+            system["EventRecordID"] = recordId.Value.ToString(CultureInfo.InvariantCulture);
         }
 
         /// <summary>

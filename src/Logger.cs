@@ -40,9 +40,10 @@ namespace Zenrerix.EventLog.Agent
                 var time = now.ToString("hh:mm:ss.fff  tt");
                 var message = $"{today} {time} ERROR [{_component}]:{ex.Message}\r\n{ex.StackTrace}\r\n";
 
-                // This write is not taken under Lock, unlike Info, Warn, Debug and Fatal, so it
-                // can run at the same time as they do.
-                File.AppendAllText(logDir, message);
+                lock (Lock)
+                {
+                    File.AppendAllText(logDir, message);
+                }
             }
             catch (Exception)
             {

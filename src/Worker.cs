@@ -50,6 +50,8 @@ namespace Zenrerix.EventLog.Agent
                 try
                 {
                     var workerEvent = _queue.Take();
+                    // The record's handle is released once the item is handled, whatever the outcome.
+                    using var eventRecord = workerEvent.Event;
                     if (workerEvent.Shutdown)
                     {
                         if (_cacheBuffer.Length > 0) Write();
@@ -150,7 +152,7 @@ namespace Zenrerix.EventLog.Agent
         private Dictionary<string, object> BuildRenderedEnvelope(EventRecord workerEvent, string source)
         {
             var windows = EventMessageConverter.RootToObject(workerEvent.ToXml(), _watcher.EventParameters);
-            EventMessageConverter.ApplyEventRecordId(windows, workerEvent.Id);
+            EventMessageConverter.ApplyEventRecordId(windows, workerEvent.RecordId);
             EventMessageConverter.ApplyResolutions(windows, _watcher.EventOpcodes, _watcher.EventLevels, _watcher.EventTasks, _watcher.EventKeywords);
 
             if (windows.TryGetValue("Event", out var eventValue) && eventValue is Dictionary<string, object> eventNode)

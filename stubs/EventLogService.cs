@@ -118,7 +118,7 @@ namespace System.Diagnostics.Eventing.Reader
         public object Value { get; }
     }
 
-    public class EventRecord
+    public class EventRecord : IDisposable
     {
         private readonly string _xml;
         private readonly XElement _event;
@@ -130,6 +130,7 @@ namespace System.Diagnostics.Eventing.Reader
             _event = EventLogStore.Plain(xml);
             _data = _event.Element("EventData")?.Elements("Data").Select(d => d.Value).ToList() ?? new List<string>();
             LogName = log;
+            RecordId = recordId;
             Bookmark = new EventBookmark($"<BookmarkList><Bookmark Channel='{log}' RecordId='{recordId}' IsCurrent='true'/></BookmarkList>");
             var system = _event.Element("System");
             Id = int.TryParse(system?.Element("EventID")?.Value, out var id) ? id : 0;
@@ -145,6 +146,7 @@ namespace System.Diagnostics.Eventing.Reader
         }
 
         public int Id { get; }
+        public long? RecordId { get; }
         public byte? Version { get; }
         public byte? Level { get; }
         public int? Task { get; }
@@ -156,6 +158,11 @@ namespace System.Diagnostics.Eventing.Reader
         public EventBookmark Bookmark { get; }
 
         public string ToXml() => _xml;
+
+        // Files hold no handle to release.
+        public void Dispose()
+        {
+        }
 
         /// <summary>
         /// The provider's message for this event ID and version, %1..%n filled with the Data values
@@ -284,7 +291,7 @@ namespace System.Diagnostics.Eventing.Reader
         }
     }
 
-    public class EventLogConfiguration
+    public class EventLogConfiguration : IDisposable
     {
         public EventLogConfiguration(string logName)
         {
@@ -300,9 +307,13 @@ namespace System.Diagnostics.Eventing.Reader
         }
 
         public IEnumerable<string> ProviderNames { get; }
+
+        public void Dispose()
+        {
+        }
     }
 
-    public class ProviderMetadata
+    public class ProviderMetadata : IDisposable
     {
         public ProviderMetadata(string providerName, EventLogSession session, CultureInfo targetCultureInfo)
         {
@@ -322,6 +333,10 @@ namespace System.Diagnostics.Eventing.Reader
         public IEnumerable<EventMetadata> Events { get; }
         public IList<EventTask> Tasks { get; }
         public IList<EventOpcode> Opcodes { get; }
+
+        public void Dispose()
+        {
+        }
     }
 
     public class EventMetadata

@@ -25,16 +25,20 @@ public class AgentTests
     public void XmlEnvelope_ShipsTheAcceptedEventsWithResolvedNames()
     {
         Agent.Configure();
+        // Written with no EventRecordID: the record number is its place in the log.
+        Agent.Append(Agent.Application, 1000, 4, "sixth");
         using (Agent.Start())
         {
             // Written by the flush timer, before Stop.
-            Agent.WaitFor(() => Agent.Records().Count == 5);
+            Agent.WaitFor(() => Agent.Records().Count == 6);
         }
 
         Assert.All(Directory.GetFiles(Agent.Cache), f => Assert.Matches(@"^log-[01]-\d+\.cache$", Path.GetFileName(f)));
         var records = Agent.Records();
         // Dropped: 1002 at level 5, 1003 and 4672, none of them configured.
-        Assert.Equal(new[] { 1000, 1001, 1002, 4624, 4625 }, records.Select(Agent.Id).Order());
+        Assert.Equal(new[] { 1000, 1000, 1001, 1002, 4624, 4625 }, records.Select(Agent.Id).Order());
+        var sixth = records.Single(r => r.ToString().Contains("sixth")).GetProperty("windows").GetProperty("Event").GetProperty("System");
+        Assert.Equal(("1000", "6"), (sixth.GetProperty("EventID").GetString(), sixth.GetProperty("EventRecordID").GetString()));
 
         var failure = records.Single(r => Agent.Id(r) == 4625).GetProperty("windows").GetProperty("Event");
         var system = failure.GetProperty("System");
@@ -53,7 +57,7 @@ public class AgentTests
         Assert.Equal(("Error", "Backup", "Verify"), (backup.GetProperty("Level").GetString(), backup.GetProperty("Task").GetString(), backup.GetProperty("Opcode").GetString()));
 
         // With debug on, each record also goes to the event log.
-        Assert.Equal(5, File.ReadAllLines(Directory.GetFiles(Path.Combine(Agent.Dir, "logs"), "*-Event.log").Single()).Length);
+        Assert.Equal(6, File.ReadAllLines(Directory.GetFiles(Path.Combine(Agent.Dir, "logs"), "*-Event.log").Single()).Length);
     }
 
     [Fact]
