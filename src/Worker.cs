@@ -70,15 +70,15 @@ namespace Zenrerix.EventLog.Agent
                         //Print events rate
                         if (eventRateBegin > 0)
                         {
-                            // Whole seconds taken from ticks (10,000,000 ticks per second). The
+                            // Whole seconds taken from ticks. The
                             // rate is logged at most once per 5 seconds, for example 500 events
                             // over 5 s gives 100 events/sec.
-                            var now = DateTime.Now.Ticks / 10000000;
+                            var now = DateTime.Now.Ticks / TimeSpan.TicksPerSecond;
 
                             if (now - eventRateBegin >= 5)
                             {
                                 _logger.Info($"event rate of worker {WorkerId} is {_events / (now - eventRateBegin)} events/sec");
-                                eventRateBegin = DateTime.Now.Ticks / 10000000;
+                                eventRateBegin = DateTime.Now.Ticks / TimeSpan.TicksPerSecond;
                                 _events = 0;
                             }
                         }
@@ -133,7 +133,7 @@ namespace Zenrerix.EventLog.Agent
                     {
                         // Starts timing at the first accepted event, not when the worker starts,
                         // so idle time before it is not counted.
-                        eventRateBegin = DateTime.Now.Ticks / 10000000;
+                        eventRateBegin = DateTime.Now.Ticks / TimeSpan.TicksPerSecond;
                     }
 
                     if (Util.DebugEnabled()) Logger.Event(message);
@@ -231,7 +231,7 @@ namespace Zenrerix.EventLog.Agent
         {
             var level = (StandardEventLevel)rawEventLevel;
             var timestamp = (workerEvent!.TimeCreated ?? DateTime.UtcNow).ToUniversalTime();
-            var utcTime = (long)timestamp.Subtract(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
+            var utcTime = (long)timestamp.Subtract(DateTime.UnixEpoch).TotalMilliseconds;
 
             var agentEvent = new Dictionary<string, object>
             {
