@@ -149,15 +149,15 @@ namespace Zenrerix.EventLog.Agent
         /// Builds the XML-based envelope: the event's XML converted to a JSON object, enriched with resolved
         /// fields, plus Summary/Description derived from the rendered event message.
         /// </summary>
-        private Dictionary<string, object> BuildRenderedEnvelope(EventRecord workerEvent, string source)
+        private Dictionary<string, object> BuildRenderedEnvelope(EventRecord eventRecord, string source)
         {
-            var windows = EventMessageConverter.RootToObject(workerEvent.ToXml(), _watcher.EventParameters);
-            EventMessageConverter.ApplyEventRecordId(windows, workerEvent.RecordId);
+            var windows = EventMessageConverter.RootToObject(eventRecord.ToXml(), _watcher.EventParameters);
+            EventMessageConverter.ApplyEventRecordId(windows, eventRecord.RecordId);
             EventMessageConverter.ApplyResolutions(windows, _watcher.EventOpcodes, _watcher.EventLevels, _watcher.EventTasks, _watcher.EventKeywords);
 
             if (windows.TryGetValue("Event", out var eventValue) && eventValue is Dictionary<string, object> eventNode)
             {
-                var rendered = RenderEventMessage(workerEvent);
+                var rendered = RenderEventMessage(eventRecord);
                 var (summary, description) = EventMessageFormatter.Format(rendered);
                 if (!string.IsNullOrEmpty(summary)) eventNode["summary"] = summary;
                 if (!string.IsNullOrEmpty(description)) eventNode["description"] = description;
@@ -174,11 +174,11 @@ namespace Zenrerix.EventLog.Agent
         /// Returns the provider's formatted description of the event, falling back to the cached
         /// message template when none is available.
         /// </summary>
-        private string RenderEventMessage(EventRecord workerEvent)
+        private string RenderEventMessage(EventRecord eventRecord)
         {
             try
             {
-                var message = workerEvent.FormatDescription();
+                var message = eventRecord.FormatDescription();
                 if (!string.IsNullOrWhiteSpace(message)) return message!;
             }
             catch (Exception ex)
@@ -186,7 +186,7 @@ namespace Zenrerix.EventLog.Agent
                 _logger.Error(ex);
             }
 
-            return BuildMessage(workerEvent);
+            return BuildMessage(eventRecord);
         }
 
         /// <summary>
@@ -194,15 +194,15 @@ namespace Zenrerix.EventLog.Agent
         /// highest index down so that "%1" does not replace the start of "%10" before "%10" is
         /// handled.
         /// </summary>
-        private string BuildMessage(EventRecord workerEvent)
+        private string BuildMessage(EventRecord eventRecord)
         {
             try
             {
-                var providerName = workerEvent.ProviderName + "@" + workerEvent.Id + "@" + workerEvent.Version;
-                if (!_watcher.EventDescriptions!.TryGetValue(providerName, out var message)) return "";
+                var eventKey = eventRecord.ProviderName + "@" + eventRecord.Id + "@" + eventRecord.Version;
+                if (!_watcher.EventDescriptions!.TryGetValue(eventKey, out var message)) return "";
                 if (message.IndexOf('%') < 0) return message;
 
-                var properties = workerEvent.Properties;
+                var properties = eventRecord.Properties;
                 if (properties is { Count: > 0 })
                 {
                     for (var i = properties.Count - 1; i >= 0; i--)
@@ -227,26 +227,26 @@ namespace Zenrerix.EventLog.Agent
         /// Flat envelope with an epoch-millisecond timestamp. An event with no creation time gets
         /// the current UTC time. A level not found in the map falls back to "Informational".
         /// </summary>
-        private Dictionary<string, object> BuildClassicEnvelope(EventRecord? workerEvent, string watcherEventLogName, int rawEventLevel)
+        private Dictionary<string, object> BuildClassicEnvelope(EventRecord? eventRecord, string watcherEventLogName, int rawEventLevel)
         {
             var level = (StandardEventLevel)rawEventLevel;
-            var timestamp = (workerEvent!.TimeCreated ?? DateTime.UtcNow).ToUniversalTime();
+            var timestamp = (eventRecord!.TimeCreated ?? DateTime.UtcNow).ToUniversalTime();
             var utcTime = (long)timestamp.Subtract(DateTime.UnixEpoch).TotalMilliseconds;
 
             var agentEvent = new Dictionary<string, object>
             {
                 { "event.timestamp", utcTime },
                 { "log.type", "WindowsEventLog" },
-                { "id", workerEvent.Id },
-                { "provider", workerEvent.ProviderName! },
+                { "id", eventRecord.Id },
+                { "provider", eventRecord.ProviderName! },
                 { "level.description", level.ToString() },
                 { "level", _watcher.EventLevels!.GetValueOrDefault((byte)rawEventLevel, nameof(StandardEventLevel.Informational)) },
                 { "source", watcherEventLogName! }
             };
 
-            BuildClassicMessage(workerEvent, agentEvent);
-            agentEvent["task"] = workerEvent.Task == null || workerEvent.Task == 0 ? "None" : _watcher.EventTasks!.GetValueOrDefault($"{workerEvent.ProviderName}@{workerEvent.Task}", "None");
-            agentEvent["audit"] = workerEvent.Keywords == null ? "None" : _watcher.EventKeywords!.GetValueOrDefault((long)workerEvent.Keywords, "None");
+            BuildClassicMessage(eventRecord, agentEvent);
+            agentEvent["task"] = eventRecord.Task == null || eventRecord.Task == 0 ? "None" : _watcher.EventTasks!.GetValueOrDefault($"{eventRecord.ProviderName}@{eventRecord.Task}", "None");
+            agentEvent["audit"] = eventRecord.Keywords == null ? "None" : _watcher.EventKeywords!.GetValueOrDefault((long)eventRecord.Keywords, "None");
             return agentEvent;
         }
 
@@ -257,45 +257,45 @@ namespace Zenrerix.EventLog.Agent
         /// hex, false gives 0x plus the lowercase hex of the value. With no template, the raw
         /// property values are joined and each is followed by CRLF.
         /// </summary>
-        private void BuildClassicMessage(EventRecord workerEvent, IDictionary<string, object> agentEvent)
+        private void BuildClassicMessage(EventRecord eventRecord, IDictionary<string, object> agentEvent)
         {
             var message = string.Empty;
 
             try
             {
-                var providerName = workerEvent.ProviderName! + "@" + workerEvent.Id + "@" + workerEvent.Version;
+                var eventKey = eventRecord.ProviderName! + "@" + eventRecord.Id + "@" + eventRecord.Version;
 
-                if (_watcher.EventDescriptions!.TryGetValue(providerName, out var value))
+                if (_watcher.EventDescriptions!.TryGetValue(eventKey, out var value))
                 {
                     message = value;
                     agentEvent.Add("template", message);
 
-                    if (workerEvent.Properties is { Count: > 0 })
-                        for (var i = workerEvent.Properties.Count - 1; i >= 0; i--)
-                            if (!_watcher.EventDataHexTypes!.ContainsKey($"{providerName}@{i}"))
+                    if (eventRecord.Properties is { Count: > 0 })
+                        for (var i = eventRecord.Properties.Count - 1; i >= 0; i--)
+                            if (!_watcher.EventDataHexTypes!.ContainsKey($"{eventKey}@{i}"))
                             {
-                                var property = workerEvent.Properties[i].Value?.ToString() ?? string.Empty;
+                                var property = eventRecord.Properties[i].Value?.ToString() ?? string.Empty;
                                 message = !property.StartsWith("%%")
                                     ? message.Replace("%" + (i + 1), property)
                                     // Resolve %%NNNN parameter codes via the loaded resource strings.
                                     : message.Replace("%" + (i + 1), EventMessageConverter.ResolveParameterCodes(property, _watcher.EventParameters));
                             }
-                            else if (_watcher.EventDataHexTypes[$"{providerName}@{i}"])
+                            else if (_watcher.EventDataHexTypes[$"{eventKey}@{i}"])
                             {
                                 var hexValue = new StringBuilder();
-                                foreach (var b in Encoding.ASCII.GetBytes(workerEvent.Properties[i].Value?.ToString() ?? string.Empty))
+                                foreach (var b in Encoding.ASCII.GetBytes(eventRecord.Properties[i].Value?.ToString() ?? string.Empty))
                                     hexValue.Append($"{b:X2}");
 
                                 message = message.Replace($"%{i + 1}", hexValue.ToString());
                             }
                             else
                             {
-                                message = message.Replace($"%{i + 1}", $"0x{workerEvent.Properties[i].Value:x}");
+                                message = message.Replace($"%{i + 1}", $"0x{eventRecord.Properties[i].Value:x}");
                             }
                 }
                 else
                 {
-                    message = workerEvent.Properties!.Aggregate(message, (current, property) => current + (property.Value?.ToString() + "\r\n"));
+                    message = eventRecord.Properties!.Aggregate(message, (current, property) => current + (property.Value?.ToString() + "\r\n"));
                 }
 
                 agentEvent.Add(nameof(message).ToLower(), message);
