@@ -298,7 +298,7 @@ namespace Zenrerix.EventLog.Agent
                     message = eventRecord.Properties!.Aggregate(message, (current, property) => current + (property.Value?.ToString() + "\r\n"));
                 }
 
-                agentEvent.Add(nameof(message).ToLower(), message);
+                agentEvent.Add("message", message);
             }
             catch (Exception e)
             {
