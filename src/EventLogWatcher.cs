@@ -44,7 +44,7 @@ public class EventLogWatcher
     /// The backing field of EventBookmark.BookmarkXml is written by reflection to rebuild bookmarks
     /// from saved XML, because the type has no public constructor taking it.
     /// </summary>
-    private readonly FieldInfo _field = typeof(EventBookmark).GetField("<BookmarkXml>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic);
+    private readonly FieldInfo _bookmarkXmlField = typeof(EventBookmark).GetField("<BookmarkXml>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic);
     private ReaderWriterLockSlim _lock;
     private Timer _bookmarkWriteTimer;
     private Timer _cacheFlushTimer;
@@ -190,9 +190,9 @@ public class EventLogWatcher
                         {
                             Bookmarks = new ConcurrentDictionary<string, EventBookmark>();
 
-                            var bookmarksXml = File.ReadAllText(Path.Combine(Util.CurrentDir, "bookmarks.json"));
-                            _logger.Info("bookmarks: " + bookmarksXml);
-                            var bookmarks = JsonSerializer.Deserialize<Dictionary<string, string>>(bookmarksXml);
+                            var bookmarksJson = File.ReadAllText(Path.Combine(Util.CurrentDir, "bookmarks.json"));
+                            _logger.Info("bookmarks: " + bookmarksJson);
+                            var bookmarks = JsonSerializer.Deserialize<Dictionary<string, string>>(bookmarksJson);
                             if (bookmarks is { Count: > 0 })
                             {
                                 foreach (var (key, value) in bookmarks)
@@ -201,7 +201,7 @@ public class EventLogWatcher
                                     // EventBookmark is created without running a constructor, and
                                     // its XML is then set directly through the backing field.
                                     var bookmark = FormatterServices.GetUninitializedObject(typeof(EventBookmark)) as EventBookmark;
-                                    _field.SetValue(bookmark, value);
+                                    _bookmarkXmlField.SetValue(bookmark, value);
                                     Bookmarks.TryAdd(key, bookmark);
                                     _logger.Info("Bookmark created for log file " + key);
                                 }
@@ -258,7 +258,7 @@ public class EventLogWatcher
                     }
 
                     _backpressureCheckTimer.Change(TimeSpan.FromSeconds(Util.BackPressureCheckTimerSeconds), TimeSpan.FromSeconds(Util.BackPressureCheckTimerSeconds));
-                    _logger.Info($"Zenrerix EventLog Watcher Started Successfully...");
+                    _logger.Info("Zenrerix EventLog Watcher Started Successfully...");
                     _logger.Info("Zenrerix EventLog Agent Started Successfully... ");
                     // Blocks the calling thread for the service lifetime by joining every worker,
                     // so that each has written its cache once Stop has sent it the shutdown item.
@@ -288,7 +288,7 @@ public class EventLogWatcher
     /// Parses the provider template XML to find which event data fields use hexBinary/HexInt output,
     /// recording them in EventDataHexTypes keyed by "{providerName}@{eventId}@{version}@{index}".
     /// </summary>
-    private void LoadEventHexDataType(string ep, string template)
+    private void LoadEventHexDataType(string eventKey, string template)
     {
         try
         {
@@ -312,19 +312,19 @@ public class EventLogWatcher
                 {
                     // true marks hexBinary fields and false marks HexInt fields; fields of other
                     // types get no entry.
-                    EventDataHexTypes.TryAdd(ep + "@" + i.ToString(), true);
+                    EventDataHexTypes.TryAdd(eventKey + "@" + i.ToString(), true);
                 }
                 else if (xDoc.ChildNodes[0].ChildNodes[i]?.Attributes?["outType"] != null &&
                          xDoc.ChildNodes[0].ChildNodes[i].Attributes["outType"].Value.Contains("HexInt"))
                 {
-                    EventDataHexTypes.TryAdd(ep + "@" + i.ToString(), false);
+                    EventDataHexTypes.TryAdd(eventKey + "@" + i.ToString(), false);
                 }
             }
         }
         catch (Exception e)
         {
             // Never let a malformed template kill the agent.
-            _logger.Debug("Failed to parse template XML for provider " + ep + ": " + e.Message);
+            _logger.Debug("Failed to parse template XML for provider " + eventKey + ": " + e.Message);
         }
     }
 
@@ -574,28 +574,28 @@ public class EventLogWatcher
     private void SetupWatcher(string log)
     {
         System.Diagnostics.Eventing.Reader.EventLogWatcher watcher;
-        IReadOnlyCollection<int> allEventIds;
+        IReadOnlyCollection<int> queryEventIds;
         // Fewer than 20 IDs are put into the XPath query; for larger sets the query has no ID
         // predicate and EventIdFilters gets "log"+ID keys for checking each event.
         if (Util.EventIDs[log].Count < 20)
         {
             /*Hit command based fetch if count less than 20*/
-            allEventIds = Util.EventIDs[log];
+            queryEventIds = Util.EventIDs[log];
             EventIdFilters.TryAdd(log, true);
         }
         else
         {
-            allEventIds = Array.Empty<int>();
+            queryEventIds = Array.Empty<int>();
             /*Fallback approach with individual event id filter*/
-            foreach (var evnId in Util.EventIDs[log])
+            foreach (var eventId in Util.EventIDs[log])
             {
-                EventIdFilters.TryAdd(log + evnId, true);
+                EventIdFilters.TryAdd(log + eventId, true);
             }
 
             _logger.Debug($"event ids filter is greater than 20 for Log {log}, hence the agent will use fallback technique...");
         }
 
-        var query = EventLogQueryBuilder.BuildSystemXPath(Util.GetLevelFiltersForSource(log), allEventIds);
+        var query = EventLogQueryBuilder.BuildSystemXPath(Util.GetLevelFiltersForSource(log), queryEventIds);
         EventLogQuery eventsQuery;
         if (query == null)
         {
