@@ -154,11 +154,11 @@ namespace Zenrerix.EventLog.Agent
                                 LevelsBySource = new Dictionary<string, HashSet<int>>();
                                 levelFilters = new ConcurrentDictionary<string, bool>();
 
-                                var loggingLevelSources = JsonSerializer.Deserialize<List<Dictionary<string, object>>>(configMap["event.log.sources"].ToString()!);
+                                var eventLogSources = JsonSerializer.Deserialize<List<Dictionary<string, object>>>(configMap["event.log.sources"].ToString()!);
 
-                                if (loggingLevelSources is { Count: > 0 })
+                                if (eventLogSources is { Count: > 0 })
                                 {
-                                    loggingLevelSources.ForEach((map) =>
+                                    eventLogSources.ForEach((map) =>
                                     {
                                         // Keys in a source object are handled in the order they
                                         // appear. If "levels" or "events" comes before "name", the
@@ -166,26 +166,26 @@ namespace Zenrerix.EventLog.Agent
                                         // first.
                                         var key = "";
 
-                                        foreach (var (k1, v1) in map)
+                                        foreach (var (property, value) in map)
                                         {
-                                            if (k1.ToLower().Equals("name") && v1 != null && v1.ToString()!.Trim().Length > 0)
+                                            if (property.ToLower().Equals("name") && value != null && value.ToString()!.Trim().Length > 0)
                                             {
-                                                key = v1.ToString()?.Trim()!;
+                                                key = value.ToString()?.Trim()!;
                                             }
 
-                                            switch (k1.ToLower())
+                                            switch (property.ToLower())
                                             {
                                                 case "levels":
-                                                    if (v1 != null && v1.ToString()!.Trim().Length > 0)
+                                                    if (value != null && value.ToString()!.Trim().Length > 0)
                                                     {
-                                                        Logger.Debug($"levels {v1} found for log {key}...");
-                                                        var newLevelsList = new HashSet<int>();
+                                                        Logger.Debug($"levels {value} found for log {key}...");
+                                                        var newLevels = new HashSet<int>();
                                                         // TryAdd keeps the first set when the same name
                                                         // shows up twice. The LevelsBySource[key] lookups
                                                         // below then add to that set, so duplicate sources
                                                         // merge their levels.
-                                                        LevelsBySource.TryAdd(key, newLevelsList);
-                                                        var levels = JsonSerializer.Deserialize<List<JsonElement>>(v1.ToString()!);
+                                                        LevelsBySource.TryAdd(key, newLevels);
+                                                        var levels = JsonSerializer.Deserialize<List<JsonElement>>(value.ToString()!);
                                                         foreach (var level in levels!)
                                                         {
                                                             if (level.ValueKind == JsonValueKind.String)
@@ -207,10 +207,10 @@ namespace Zenrerix.EventLog.Agent
                                                     break;
                                                 case "events":
                                                     EventIDs.TryAdd(key, new HashSet<int>());
-                                                    if (v1 != null && v1.ToString()!.Trim().Length > 0)
+                                                    if (value != null && value.ToString()!.Trim().Length > 0)
                                                     {
-                                                        Logger.Debug($"eventids {v1} found for log {key}...");
-                                                        var ids = JsonSerializer.Deserialize<List<JsonElement>>(v1.ToString()!);
+                                                        Logger.Debug($"eventids {value} found for log {key}...");
+                                                        var ids = JsonSerializer.Deserialize<List<JsonElement>>(value.ToString()!);
                                                         foreach (var id in ids!)
                                                         {
                                                             if (id.ValueKind == JsonValueKind.String)
@@ -234,9 +234,9 @@ namespace Zenrerix.EventLog.Agent
                                                                     // without any message.
                                                                     if (range is { Length: 2 })
                                                                     {
-                                                                        for (var _id = Convert.ToInt32(range[0]); _id <= Convert.ToInt32(range[1]); _id++)
+                                                                        for (var eventId = Convert.ToInt32(range[0]); eventId <= Convert.ToInt32(range[1]); eventId++)
                                                                         {
-                                                                            EventIDs[key].Add(_id);
+                                                                            EventIDs[key].Add(eventId);
                                                                         }
                                                                     }
                                                                 }
