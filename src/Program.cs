@@ -10,8 +10,7 @@ namespace Zenrerix.EventLog.Agent
             Logger.Info("Starting Zenrerix Eventlog Agent...");
             // Logging configuration must load before the watcher starts. If it fails, the agent
             // exits without watching.
-            var status = Util.SetLoggingLevel();
-            if (!status)
+            if (!Util.SetLoggingLevel())
             {
                 Logger.Fatal("Failed to Start Zenrerix EventLog Agent, reason: configuration loading problem...");
                 return;
