@@ -70,7 +70,7 @@ namespace Zenrerix.EventLog.Agent
                         //Print events rate
                         if (eventRateBegin > 0)
                         {
-                            // Whole seconds taken from ticks. The
+                            // Whole seconds taken from ticks (10,000,000 ticks per second). The
                             // rate is logged at most once per 5 seconds, for example 500 events
                             // over 5 s gives 100 events/sec.
                             var now = DateTime.Now.Ticks / TimeSpan.TicksPerSecond;
